@@ -117,7 +117,7 @@ namespace PeakAtlas
         public static bool TryStartRoute(AirportCheckInKiosk kiosk, int ascent, byte[] settings)
         {
             // Returning false lets the kiosk start a normal run.
-            if (Plugin.Mode.Value == RouteMode.KeepVanilla) return false;
+            if (Plugin.Mode.Value == RouteMode.Vanilla) return false;
 
             var specs = RouteSpec.CurrentSpecs();
             if (specs.Count == 0) return false;

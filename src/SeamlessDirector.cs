@@ -33,9 +33,9 @@ namespace PeakAtlas
         {
             get
             {
-                // -1 for an empty route or a route starting at the tutorial; otherwise the first
+                // -1 for an empty route or a route starting on the Shore; otherwise the first
                 // stage sits in slot 1.
-                if (RouteController.Stages.Count <= 0 || RouteController.Stages[0].Biome == RouteBiome.Tutorial) return -1;
+                if (RouteController.Stages.Count <= 0 || RouteController.Stages[0].Biome == RouteBiome.Shore) return -1;
                 return 1;
             }
         }
@@ -175,7 +175,7 @@ namespace PeakAtlas
             // Only slots 0 and 1 are ever used; slots 2 and up become disabled empty placeholders.
             for (int i = 2; i < subs.Length; i++) subs[i] = Placeholder(i);
 
-            if (firstBiome == RouteBiome.Tutorial)
+            if (firstBiome == RouteBiome.Shore)
             {
                 // Slot 0: the existing level itself is wrapped as stage 0.
                 Stages.Add(SeamlessStage.WrapExisting(0, firstTpl, route[0].Level, subs[0], SeamlessCatalog.SlotFog[0]));
@@ -231,8 +231,8 @@ namespace PeakAtlas
         private static void InstallFirst(SeamlessStage first)
         {
             MapHandler mh = Singleton<MapHandler>.Instance;
-            // The tutorial is the existing level, so nothing is installed and it stays in slot 0.
-            if (first.Tpl.Biome == RouteBiome.Tutorial)
+            // The Shore is the existing level, so nothing is installed and it stays in slot 0.
+            if (first.Tpl.Biome == RouteBiome.Shore)
             {
                 first.Installed = true;
                 LiveIndex = 0;
@@ -347,7 +347,7 @@ namespace PeakAtlas
             foreach (Campfire c in next.Campfires()) c.advanceToSegment = Segment.Tropics;
 
             SeamlessStage retired = null;
-            // LiveIndex 0 means the tutorial level is stage 0 in slot 0, so only slot 1 is
+            // LiveIndex 0 means the Shore level is stage 0 in slot 0, so only slot 1 is
             // replaced. Otherwise both slots rotate: the cleared stage moves to slot 0, the next
             // one to slot 1, and currentSegment is reset to 0 so the move to Tropics below lands
             // on slot 1.
@@ -385,19 +385,19 @@ namespace PeakAtlas
             Plugin.Log.LogInfo($"[Seamless] Stage {k + 1} is live after {Time.realtimeSinceStartup - t0:0.0}s.");
             // The old stage is retired 5 s after the new one is active.
             yield return new WaitForSecondsRealtime(5f);
-            if (cur.Tpl.Biome != RouteBiome.Tutorial)
+            if (cur.Tpl.Biome != RouteBiome.Shore)
                 cur.RetireSegment();
             else if (cur.Segment != null)
                 cur.Segment.SetActive(false);
 
             // The retired segment gets a fresh, disabled, empty parent, so the map handler never
             // holds a null parent for it.
-            if (cur.MapSegment != null && cur.Tpl.Biome != RouteBiome.Tutorial)
+            if (cur.MapSegment != null && cur.Tpl.Biome != RouteBiome.Shore)
             {
                 GameObject ph = new GameObject("Atlas_EmptyClimb"); ph.SetActive(false);
                 AccessTools.Field(typeof(MapHandler.MapSegment), "_segmentParent").SetValue(cur.MapSegment, ph);
             }
-            if (retired != null && retired.Tpl.Biome != RouteBiome.Tutorial) retired.Destroy();
+            if (retired != null && retired.Tpl.Biome != RouteBiome.Shore) retired.Destroy();
         }
 
         // ---- Campfire decisions ----

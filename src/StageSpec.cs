@@ -1,5 +1,12 @@
 namespace PeakAtlas
 {
+    /// <summary>The biomes a route can use, in the all-biomes order. Routes are sent and saved by
+    /// these numbers.</summary>
+    public enum RouteBiome { Shore, Tropics, Roots, Alpine, Mesa, Caldera, Kiln, Gloom, Citadel, Peak }
+
+    /// <summary>How the kiosk starts a run: the game's own run, the custom route, or every biome.</summary>
+    public enum RouteMode { Vanilla, Custom, AllBiomes }
+
     /// <summary>One leg of a route: which biome, and (optionally) which level generation.</summary>
     public class StageSpec
     {

@@ -1,0 +1,55 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using BepInEx.Configuration;
+using GameSide;
+using PeakAtlas;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace RoutePlannerTests
+{
+    /// <summary>
+    /// Boots the plug-in once per process the way the example does (Harmony patches and the
+    /// plug-in's statics are per process), in a fresh folder, and records everything printed.
+    /// </summary>
+    public static class Host
+    {
+        private static StringWriter _log;
+        public static string Dir { get; private set; }
+
+        /// <summary>Boots once, puts every setting back to its default, goes solo and to the airport.</summary>
+        public static void Fresh()
+        {
+            if (_log == null)
+            {
+                Dir = Path.Combine(Path.GetTempPath(), "routeplanner-" + Guid.NewGuid().ToString("N"));
+                Directory.CreateDirectory(Dir);
+                Directory.SetCurrentDirectory(Dir);
+                _log = new StringWriter();
+                Console.SetOut(_log);
+                PlayerDriver.Boot(Path.Combine(AppContext.BaseDirectory, "RoutePlanner.dll"));
+            }
+            foreach (var f in typeof(Plugin).GetFields(BindingFlags.Static | BindingFlags.NonPublic)
+                         .Where(f => f.FieldType.IsGenericType && f.FieldType.GetGenericTypeDefinition() == typeof(ConfigEntry<>)))
+            {
+                var entry = f.GetValue(null);
+                var value = f.FieldType.GetProperty("Value");
+                value.SetValue(entry, f.FieldType.GetProperty("DefaultValue").GetValue(entry));
+            }
+            Photon.Pun.PhotonNetwork.LeaveRoom();
+            Do("close");
+            Do("scene Airport");
+            _log.GetStringBuilder().Clear();
+        }
+
+        public static string Do(string command) => PlayerDriver.Do(command);
+
+        /// <summary>Everything printed since the last Fresh.</summary>
+        public static string Log => _log.ToString();
+
+        public static string Config => File.ReadAllText(Path.Combine(Dir, "BepInEx", "config", Plugin.Guid + ".cfg"));
+    }
+}
