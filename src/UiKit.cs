@@ -226,13 +226,14 @@ internal static class UiKit
         viewport.gameObject.AddComponent<Mask>().showMaskGraphic = false;
 
         var content = Rect("Content", viewport.transform);
-        // Pinned to the top edge and as wide as the viewport; the height follows the rows.
+        // Pinned to the top edge and as wide as the viewport; the fitter makes it as tall as its rows.
         content.anchorMin = new Vector2(0f, 1f);
         content.anchorMax = Vector2.one;
         content.pivot = new Vector2(0.5f, 1f);
         content.sizeDelta = Vector2.zero;
         content.anchoredPosition = Vector2.zero;
         Column(content, 6f, 4);
+        content.gameObject.AddComponent<ContentSizeFitter>().verticalFit = ContentSizeFitter.FitMode.PreferredSize;
 
         scroll.viewport = viewport.rectTransform;
         scroll.content = content;

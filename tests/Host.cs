@@ -19,6 +19,8 @@ namespace RoutePlannerTests
     {
         private static StringWriter _log;
         public static string Dir { get; private set; }
+        /// <summary>What was printed while the plug-in loaded and the airport was reached.</summary>
+        public static string BootLog { get; private set; }
 
         /// <summary>Boots once, puts every setting back to its default, goes solo and to the airport.</summary>
         public static void Fresh()
@@ -31,6 +33,7 @@ namespace RoutePlannerTests
                 _log = new StringWriter();
                 Console.SetOut(_log);
                 PlayerDriver.Boot(Path.Combine(AppContext.BaseDirectory, "RoutePlanner.dll"));
+                BootLog = _log.ToString();
             }
             foreach (var f in typeof(Plugin).GetFields(BindingFlags.Static | BindingFlags.NonPublic)
                          .Where(f => f.FieldType.IsGenericType && f.FieldType.GetGenericTypeDefinition() == typeof(ConfigEntry<>)))
@@ -46,6 +49,17 @@ namespace RoutePlannerTests
         }
 
         public static string Do(string command) => PlayerDriver.Do(command);
+
+        /// <summary>Runs each command in turn and returns what the last one printed.</summary>
+        public static string Play(params string[] commands)
+        {
+            string last = "";
+            foreach (var c in commands) last = Do(c);
+            return last;
+        }
+
+        /// <summary>How many lines of the text are exactly this line (trimmed).</summary>
+        public static int Count(string text, string line) => text.Split('\n').Count(l => l.Trim() == line);
 
         /// <summary>Everything printed since the last Fresh.</summary>
         public static string Log => _log.ToString();

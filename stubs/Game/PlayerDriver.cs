@@ -56,6 +56,11 @@ namespace GameSide
                     case "campfire": return LightCampfire(rest);
                     case "die": return Die();
                     case "state": return State();
+                    case "pause": return PauseMenuMainPage.Open() ? Tick() : "no pause menu here";
+                    case "resume": return Click("RESUME");
+                    case "room": return Room(rest);
+                    case "join": return PhotonNetwork.InRoom ? $"player {PhotonNetwork.AddPlayer()} entered the room" : "not in a room";
+                    case "recv": return Receive(rest);
                     case "quit": return QuitMarker;
                     default: return "unknown command: " + command;
                 }
@@ -198,6 +203,39 @@ namespace GameSide
             var field = fields[n - 1].Field;
             field.SetTextWithoutNotify(text);
             field.onEndEdit.Invoke(text);
+            return "";
+        }
+
+        // ------------------------------------------------------------------ the room
+
+        // One frame, so a page opened for the first time gets its Start.
+        private static string Tick()
+        {
+            Engine.Frame();
+            return "";
+        }
+
+        private static string Room(string rest)
+        {
+            var parts = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            switch (parts.Length > 0 ? parts[0].ToLowerInvariant() : "")
+            {
+                case "host": PhotonNetwork.HostRoom(parts.Length > 1 ? int.Parse(parts[1], CultureInfo.InvariantCulture) : 2); break;
+                case "client": PhotonNetwork.JoinAsClient(); break;
+                case "off": PhotonNetwork.LeaveRoom(); break;
+                default: return "room host N | room client | room off";
+            }
+            return PhotonNetwork.InRoom
+                ? $"in a room as {PhotonNetwork.LocalPlayer}, master {PhotonNetwork.MasterClient}, players {string.Join(" ", PhotonNetwork.PlayerList.Select(p => p.ToString()))}"
+                : "solo";
+        }
+
+        // "recv SENDER PAYLOAD": a route event (code 187) from that actor, payload as the send lines print it.
+        private static string Receive(string rest)
+        {
+            int space = rest.IndexOf(' ');
+            int sender = int.Parse(space < 0 ? rest : rest.Substring(0, space), CultureInfo.InvariantCulture);
+            PhotonNetwork.Receive(sender, 187, PhotonNetwork.ParsePayload(space < 0 ? "" : rest.Substring(space + 1)));
             return "";
         }
 

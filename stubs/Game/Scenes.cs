@@ -123,7 +123,7 @@ namespace GameSide
             }
         }
 
-        // The HUD every scene has: the hero text line and the end screen.
+        // The HUD every scene has: the hero text line, the end screen and the (closed) pause menu.
         private static void BuildGui()
         {
             var canvas = MakeCanvas("GUIManager", 10);
@@ -134,6 +134,7 @@ namespace GameSide
             MakeText(end, "Title", "END OF RUN", 64f, Color.white);
             end.gameObject.SetActive(false);
             gui.endScreen = end.gameObject.AddComponent<EndScreen>();
+            PauseMenuMainPage.Build();
         }
 
         private static GameObject MakeCanvas(string name, int sortingOrder)

@@ -209,6 +209,7 @@ namespace Photon.Pun
         /// <summary>Delivers an event from another actor to every IOnEventCallback target.</summary>
         public static void Receive(int sender, byte code, object[] payload)
         {
+            Console.WriteLine($"[Photon] Event {code} from #{sender:00}: {FormatPayload(payload)}");
             var ev = new EventData { Code = code, Sender = sender, CustomData = payload };
             foreach (var t in Live().OfType<IOnEventCallback>()) t.OnEvent(ev);
         }

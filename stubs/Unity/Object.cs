@@ -186,9 +186,9 @@ namespace UnityEngine
 
         /// <summary>Runs Awake/OnEnable (or OnDisable) on this subtree after its active state in the
         /// hierarchy changed.</summary>
-        internal void Propagate(bool nowActive)
+        internal void Propagate(bool nowActive, bool root = true)
         {
-            if (!_active) return;
+            if (!root && !_active) return;
             foreach (var b in components.OfType<MonoBehaviour>().ToList())
             {
                 if (b.destroyed) continue;
@@ -199,7 +199,7 @@ namespace UnityEngine
                 }
                 else if (b.enabled && b.awoken) Engine.Call(b, "OnDisable");
             }
-            foreach (var child in transform.children.ToList()) child.gameObject.Propagate(nowActive);
+            foreach (var child in transform.children.ToList()) child.gameObject.Propagate(nowActive, false);
         }
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
