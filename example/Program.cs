@@ -3,8 +3,13 @@
 using System;
 using System.IO;
 using GameSide;
+using PeakAtlas;
 
 PlayerDriver.Boot(Path.Combine(AppContext.BaseDirectory, "RoutePlanner.dll"));
+// "state" ends with the route's stage, as the plug-in sees it.
+PlayerDriver.Extra = () => RouteController.Active
+    ? $"route: stage {RouteController.StageIndex + 1}/{RouteController.Stages.Count}, {RouteController.Current}"
+    : "route: none";
 string line;
 while ((line = Console.ReadLine()) != null)
 {

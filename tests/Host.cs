@@ -42,6 +42,10 @@ namespace RoutePlannerTests
                 var value = f.FieldType.GetProperty("Value");
                 value.SetValue(entry, f.FieldType.GetProperty("DefaultValue").GetValue(entry));
             }
+            // Every map bundle starts out of memory.
+            foreach (var b in (System.Collections.IEnumerable)HarmonyLib.AccessTools.Field(typeof(MapBundleService), "m_bundles")
+                         .GetValue(GameHandler.GetService<MapBundleService>()))
+                HarmonyLib.AccessTools.Field(b.GetType(), "m_loaded").SetValue(b, false);
             Photon.Pun.PhotonNetwork.LeaveRoom();
             Do("close");
             Do("scene Airport");
