@@ -46,6 +46,9 @@ namespace RoutePlannerTests
             foreach (var b in (System.Collections.IEnumerable)HarmonyLib.AccessTools.Field(typeof(MapBundleService), "m_bundles")
                          .GetValue(GameHandler.GetService<MapBundleService>()))
                 HarmonyLib.AccessTools.Field(b.GetType(), "m_loaded").SetValue(b, false);
+            // A load left running by the last test ends here.
+            LoadingScreenHandler.Instance.StopAllCoroutines();
+            LoadingScreenHandler.loading = false;
             Photon.Pun.PhotonNetwork.LeaveRoom();
             Do("close");
             Do("scene Airport");
