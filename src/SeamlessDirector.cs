@@ -96,6 +96,7 @@ namespace PeakAtlas
             SeamlessStage first = Stages[0];
             yield return first.Generate(true);
             if (RouteController.IsHost) ShareIds(first);
+            else if (EarlyIds.TryGetValue(0, out int[] early)) { EarlyIds.Remove(0); first.ReceiveIds(early); }
             InstallFirst(first);
             // Set only after installation; this is what releases the client gate.
             InitialReady = true;

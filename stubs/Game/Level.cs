@@ -31,11 +31,12 @@ public class MapHandler : Zorro.Core.Singleton<MapHandler>
         {
         }
 
-        public MapSegment(Biome.BiomeType biome, GameObject parent, GameObject campfire)
+        public MapSegment(Biome.BiomeType biome, GameObject parent, GameObject campfire, DayNightProfile profile = null)
         {
             _biome = biome;
             _segmentParent = parent;
             _segmentCampfire = campfire;
+            _dayNightProfile = profile;
         }
     }
 
@@ -73,6 +74,7 @@ public class MapHandler : Zorro.Core.Singleton<MapHandler>
         for (int i = 0; i < segments.Length; i++)
             segments[i]?.segmentParent?.SetActive(i == (int)s);
         var seg = (int)s < segments.Length ? segments[(int)s] : null;
+        seg?.segmentCampfire?.SetActive(true);
         Debug.Log($"Map on segment {(int)s} ({seg?.biome}).");
     }
 
@@ -190,8 +192,9 @@ public class CharacterSpawner : MonoBehaviour
     public void RPC_NewPlayerSpawn(Segment currentMapStage, bool canRevive, int lastReviveSegment, PhotonMessageInfo info)
     {
         if (Character.localCharacter != null) return;
-        // Arriving once the climb has left the beach: dead at base camp.
-        if (currentMapStage != Segment.Beach) SpawnDeadAtBaseCamp();
+        // Arriving once the climb has left the beach (by the host's word or this map's): dead at
+        // base camp.
+        if (currentMapStage != Segment.Beach || MapHandler.CurrentSegmentNumber != Segment.Beach) SpawnDeadAtBaseCamp();
         else SpawnMyPlayerCharacter(SpawnFlavor.BasecampHeli, null, Vector3.zero, true);
     }
 

@@ -56,6 +56,8 @@ namespace GameSide
                     case "campfire": return LightCampfire(rest);
                     case "die": return Die();
                     case "state": return State();
+                    case "key": UnityEngine.InputSystem.Keyboard.current.Press(rest); Engine.Frame(); return "";
+                    case "warp": return Warp(rest);
                     case "pause": return PauseMenuMainPage.Open() ? Tick() : "no pause menu here";
                     case "resume": return Click("RESUME");
                     case "room": return Room(rest);
@@ -254,6 +256,15 @@ namespace GameSide
             var scout = Character.localCharacter;
             if (scout != null && !scout.dead) scout.transform.position = fire.transform.position;
             fire.GetComponent<PhotonView>().RPC("Light_Rpc", RpcTarget.All, true, 0f);
+            return "";
+        }
+
+        // "warp N": the host's RPC_WarpToSegment(N) reaches this player.
+        private static string Warp(string rest)
+        {
+            var utils = UnityEngine.Object.FindAnyObjectByType<GameUtils>();
+            if (utils == null) return "no GameUtils here";
+            utils.RPC_WarpToSegment(int.Parse(rest, CultureInfo.InvariantCulture));
             return "";
         }
 

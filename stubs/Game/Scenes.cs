@@ -20,6 +20,7 @@ namespace GameSide
         public static Action Resolve(string scene)
         {
             if (scene == "Airport") return BuildAirport;
+            if (IslandScenes.Knows(scene)) return () => { BuildGui(); IslandScenes.Build(scene); };
             if (scene.StartsWith("Level_") && int.TryParse(scene.Substring(6), out int level)
                 && level >= 0 && level < MapBaker.Instance.ScenePaths.Length)
                 return () => BuildLevel(level);
