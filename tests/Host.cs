@@ -45,7 +45,10 @@ namespace RoutePlannerTests
             // Every map bundle starts out of memory.
             foreach (var b in (System.Collections.IEnumerable)HarmonyLib.AccessTools.Field(typeof(MapBundleService), "m_bundles")
                          .GetValue(GameHandler.GetService<MapBundleService>()))
+            {
                 HarmonyLib.AccessTools.Field(b.GetType(), "m_loaded").SetValue(b, false);
+                HarmonyLib.AccessTools.Field(b.GetType(), "m_loading").SetValue(b, false);
+            }
             // A load left running by the last test ends here.
             LoadingScreenHandler.Instance.StopAllCoroutines();
             LoadingScreenHandler.loading = false;
