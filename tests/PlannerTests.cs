@@ -17,7 +17,7 @@ namespace RoutePlannerTests
         [Fact]
         public void PluginLoadsWithEverySettingPatchAndComponent()
         {
-            Assert.Contains("PEAK Atlas 1.1.0 loaded.", Host.BootLog);
+            Assert.Contains(Plugin.Name + " 1.1.0 loaded.", Host.BootLog);
             Assert.DoesNotContain("failed", Host.BootLog);
             Assert.Contains("Level catalog: 12 levels, biome data found.", Host.BootLog);
             foreach (var line in new[] { "Mode = Vanilla", "CustomRoute = Shore:R;Tropics:R;Alpine:R;Caldera:R;Kiln:R;Peak:R",
