@@ -138,7 +138,7 @@ namespace GameSide
             PauseMenuMainPage.Build();
         }
 
-        private static GameObject MakeCanvas(string name, int sortingOrder)
+        internal static GameObject MakeCanvas(string name, int sortingOrder)
         {
             var go = new GameObject(name, typeof(RectTransform));
             var canvas = go.AddComponent<Canvas>();
@@ -149,14 +149,14 @@ namespace GameSide
             return go;
         }
 
-        private static RectTransform MakeRect(string name, Transform parent)
+        internal static RectTransform MakeRect(string name, Transform parent)
         {
             var go = new GameObject(name, typeof(RectTransform));
             go.transform.SetParent(parent, false);
             return (RectTransform)go.transform;
         }
 
-        private static Image MakeImage(Transform parent, string name, Sprite sprite, Color color)
+        internal static Image MakeImage(Transform parent, string name, Sprite sprite, Color color)
         {
             var image = MakeRect(name, parent).gameObject.AddComponent<Image>();
             image.sprite = sprite;
@@ -165,7 +165,7 @@ namespace GameSide
             return image;
         }
 
-        private static TextMeshProUGUI MakeText(Transform parent, string name, string text, float size, Color color)
+        internal static TextMeshProUGUI MakeText(Transform parent, string name, string text, float size, Color color)
         {
             var tmp = MakeRect(name, parent).gameObject.AddComponent<TextMeshProUGUI>();
             tmp.text = text;
