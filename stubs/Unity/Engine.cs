@@ -16,6 +16,7 @@ namespace UnityEngine
         internal static readonly List<MonoBehaviour> Behaviours = new();
         internal static readonly List<Coroutine> Coroutines = new();
         internal static readonly List<Action> NextFrame = new();
+        internal static readonly List<Object> EndOfFrame = new();
         private static readonly Dictionary<(Type, string), MethodInfo> Messages = new();
 
         public static void Frame()
@@ -30,6 +31,9 @@ namespace UnityEngine
             var continuations = NextFrame.ToArray();
             NextFrame.Clear();
             foreach (var c in continuations) c();
+            var doomed = EndOfFrame.ToArray();
+            EndOfFrame.Clear();
+            foreach (var o in doomed) Object.DestroyImmediate(o);
             Coroutines.RemoveAll(c => c.done);
             Behaviours.RemoveAll(b => b.destroyed);
         }
@@ -228,7 +232,7 @@ namespace UnityEngine.SceneManagement
             var build = Builders.Select(b => b(sceneName)).FirstOrDefault(b => b != null)
                         ?? throw new ArgumentException($"Scene '{sceneName}' couldn't be loaded.");
             foreach (var go in GameObject.All.Where(g => g.transform.parent == null && g.sceneName != DontDestroyScene).ToList())
-                Object.Destroy(go);
+                Object.DestroyImmediate(go);
             current = sceneName;
             build();
             Debug.Log($"Scene {sceneName} loaded.");

@@ -37,14 +37,15 @@ namespace UnityEngine
         public override int GetHashCode() => RuntimeHelpers.GetHashCode(this);
         public override string ToString() => $"{name} ({GetType().Name})";
 
-        public static void Destroy(Object obj)
+        // As in Unity, Destroy takes effect at the end of the frame; DestroyImmediate at once.
+        public static void Destroy(Object obj) { if (obj != null) Engine.EndOfFrame.Add(obj); }
+        public static void DestroyImmediate(Object obj)
         {
             if (obj is GameObject go) go.DestroyTree();
             else if (obj is Transform t) t.gameObject.DestroyTree();
             else if (obj is Component c && c) c.gameObject.RemoveComponent(c);
             else if (obj != null) obj.destroyed = true;
         }
-        public static void DestroyImmediate(Object obj) => Destroy(obj);
 
         public static void DontDestroyOnLoad(Object obj)
         {
