@@ -57,6 +57,8 @@ namespace PeakAtlas
         private static bool _restoreRequested;
         private static Coroutine _arriveRoutine;
         private static bool _hopInProgress;
+        // Bumped by every plan and restart, so a hop or jump still waiting from an older one is dropped.
+        private static int _planVersion;
         private static bool _earlyJumped;
         private static float _sceneLoadedAt;
 
@@ -259,17 +261,18 @@ namespace PeakAtlas
 
         /// <summary>
         /// _hopInProgress blocks a second hop or jump from starting. On this path it is cleared
-        /// only by the host's ArriveRoutine, by ClearRoute, or below if the route ended during the
-        /// delay.
+        /// only by the host's ArriveRoutine, by ClearRoute, or below if the route ended or was
+        /// replanned during the delay.
         /// </summary>
         private IEnumerator HopRoutine(int nextIndex, float delay = -1f)
         {
             if (_hopInProgress) yield break;
             _hopInProgress = true;
+            int plan = _planVersion;
 
             // A negative configured delay is treated as 0.
             yield return new WaitForSecondsRealtime(delay >= 0f ? delay : Mathf.Max(0f, Plugin.HopDelaySeconds.Value));
-            if (!Active)
+            if (!Active || plan != _planVersion)
             {
                 _hopInProgress = false;
                 yield break;
@@ -289,13 +292,14 @@ namespace PeakAtlas
         {
             if (_hopInProgress) yield break;
             _hopInProgress = true;
+            int plan = _planVersion;
 
             yield return new WaitForSecondsRealtime(delay >= 0f ? delay : Mathf.Max(0f, Plugin.HopDelaySeconds.Value));
             // Cleared straight after the delay, because a jump loads no scene and so never reaches
             // ArriveRoutine.
             _hopInProgress = false;
             // The route may have been cleared or replaced while waiting.
-            if (!Active || nextIndex >= Stages.Count) yield break;
+            if (!Active || plan != _planVersion || nextIndex >= Stages.Count) yield break;
 
             Plugin.Log.LogInfo($"Warping ahead to segment {Stages[nextIndex].Segment} ({Stages[nextIndex].Biome}) on the same level.");
             MapHandler.JumpToSegment((Segment)Stages[nextIndex].Segment);
@@ -527,6 +531,7 @@ namespace PeakAtlas
         private static void SetPlan(string plan, int index)
         {
             Stages = RouteSpec.Deserialize(plan);
+            _planVersion++;
             StageIndex = Mathf.Clamp(index, 0, Math.Max(0, Stages.Count - 1));
             Active = Stages.Count > 0;
         }

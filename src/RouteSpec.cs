@@ -62,8 +62,8 @@ namespace PeakAtlas
 
                 string[] parts = t.Split(':');
                 // Matching ignores case. Enum.TryParse also accepts a numeric string such as "3"
-                // as the enum value with that number.
-                if (!Enum.TryParse(parts[0].Trim(), true, out RouteBiome biome))
+                // as the enum value with that number; a number with no biome is skipped.
+                if (!Enum.TryParse(parts[0].Trim(), true, out RouteBiome biome) || !Enum.IsDefined(typeof(RouteBiome), biome))
                 {
                     Plugin.Log?.LogWarning($"Unknown biome '{parts[0]}' in route, skipped.");
                     continue;

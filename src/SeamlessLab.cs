@@ -89,21 +89,21 @@ internal class SeamlessLab : MonoBehaviour
     {
         if (_template) return;
         // Clone the original into an inactive holder so the copy stays dormant, then destroy the original.
+        // First() throws when the island has no Mesa; Update catches and logs it.
+        var src = UnityEngine.Object.FindObjectsByType<Biome>(FindObjectsInactive.Include, FindObjectsSortMode.None)
+                  .First(b => b.biomeType == Biome.BiomeType.Mesa).gameObject;
         _holder = new GameObject("Atlas_LabHolder");
         // Inactive before anything is parented, so clones placed under it never wake up there.
         _holder.SetActive(false);
         UnityEngine.Object.DontDestroyOnLoad(_holder);
-        // First() throws when the island has no Mesa; Update catches and logs it.
-        var src = UnityEngine.Object.FindObjectsByType<Biome>(FindObjectsInactive.Include, FindObjectsSortMode.None)
-                  .First(b => b.biomeType == Biome.BiomeType.Mesa).gameObject;
         var sw = Stopwatch.StartNew();
         // worldPositionStays keeps the copy at the original's world position, which _entryNatural
         // relies on.
         _template = UnityEngine.Object.Instantiate(src, _holder.transform, true);
         _template.name = "Mesa_Template";
         Plugin.Log.LogInfo($"[Lab] Template copied in {sw.ElapsedMilliseconds} ms. Destroying the original so its network IDs are free.");
-        // Destroy is deferred to the end of the frame, so the original exists until then.
-        UnityEngine.Object.Destroy(src);
+        // Destroyed at once, so its views are gone before a copy made in this frame wakes.
+        UnityEngine.Object.DestroyImmediate(src);
     }
 
     /// <summary>

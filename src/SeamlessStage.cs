@@ -228,9 +228,10 @@ internal class SeamlessStage
         int made = 0;
         while (made < pending.Count)
         {
-            // Skips IDs already held by live views, so a reserved ID never collides.
+            // Skips IDs already held by live views, so a reserved ID never collides, and the
+            // multiples of 1000 that skipping may land on.
             while (_nextReservedId <= ReservedIdEnd
-                   && PhotonNetwork.GetPhotonView(_nextReservedId) != null) _nextReservedId++;
+                   && (PhotonNetwork.GetPhotonView(_nextReservedId) != null || _nextReservedId % 1000 == 0)) _nextReservedId++;
             if (_nextReservedId > ReservedIdEnd)
             {
                 Plugin.Log.LogError($"[Seamless] Out of network IDs after {made}/{pending.Count}.");
@@ -369,8 +370,8 @@ internal class SeamlessStage
 /// </summary>
 internal static class RandomIsolation
 {
-    private static PropGrouper _active;
-    private static UnityEngine.Random.State _stream;
+    // One stream per generating grouper, so stages generating at once never share one.
+    private static readonly Dictionary<PropGrouper, UnityEngine.Random.State> Streams = new Dictionary<PropGrouper, UnityEngine.Random.State>();
 
     public static void Begin(PropGrouper g, int seed)
     {
@@ -378,30 +379,30 @@ internal static class RandomIsolation
         // nothing from the game.
         UnityEngine.Random.State was = UnityEngine.Random.state;
         UnityEngine.Random.InitState(seed);
-        _stream = UnityEngine.Random.state;
+        Streams[g] = UnityEngine.Random.state;
         UnityEngine.Random.state = was;
-        _active = g;
     }
 
     /// <summary>
-    /// Only clears if g is still the active grouper, so a late End cannot cancel a newer Begin.
+    /// Drops only g's stream, so the others keep theirs.
     /// </summary>
-    public static void End(PropGrouper g) { if (_active == g) _active = null; }
+    public static void End(PropGrouper g) => Streams.Remove(g);
 
-    public static bool TryEnter(out UnityEngine.Random.State gameState)
+    /// <summary>False for a grouper with no stream, such as a stock one, which keeps the game's.</summary>
+    public static bool TryEnter(PropGrouper g, out UnityEngine.Random.State gameState)
     {
         gameState = default;
-        if (_active == null) return false;
+        if (!Streams.TryGetValue(g, out UnityEngine.Random.State stream)) return false;
         gameState = UnityEngine.Random.state;
-        UnityEngine.Random.state = _stream;
+        UnityEngine.Random.state = stream;
         return true;
     }
 
-    public static void Exit(UnityEngine.Random.State gameState)
+    public static void Exit(PropGrouper g, UnityEngine.Random.State gameState)
     {
         // Keeps the advanced stream, so the next step continues it instead of replaying the same
         // numbers.
-        _stream = UnityEngine.Random.state;
+        Streams[g] = UnityEngine.Random.state;
         UnityEngine.Random.state = gameState;
     }
 }
@@ -413,15 +414,20 @@ internal static class RunAllRandomPatch
     /// <summary>
     /// A reference type lets null mean that no stream was swapped in and nothing needs restoring.
     /// </summary>
-    internal class Scope { public UnityEngine.Random.State GameState; }
+    internal class Scope { public PropGrouper Grouper; public UnityEngine.Random.State GameState; }
+
+    // The state machine's field for the grouper that RunAll was called on.
+    private static readonly FieldInfo GrouperField
+        = AccessTools.Field(AccessTools.Inner(typeof(PropGrouper), "<RunAll>d__13"), "<>4__this");
 
     private static MethodBase TargetMethod()
         => AccessTools.Method(AccessTools.Inner(typeof(PropGrouper), "<RunAll>d__13"), "MoveNext");
 
-    private static void Prefix(out Scope __state)
+    private static void Prefix(object __instance, out Scope __state)
     {
-        __state = RandomIsolation.TryEnter(out UnityEngine.Random.State gameState)
-            ? new Scope { GameState = gameState } : null;
+        PropGrouper g = (PropGrouper)GrouperField.GetValue(__instance);
+        __state = RandomIsolation.TryEnter(g, out UnityEngine.Random.State gameState)
+            ? new Scope { Grouper = g, GameState = gameState } : null;
     }
 
     /// <summary>
@@ -429,6 +435,6 @@ internal static class RunAllRandomPatch
     /// </summary>
     private static void Finalizer(Scope __state)
     {
-        if (__state != null) RandomIsolation.Exit(__state.GameState);
+        if (__state != null) RandomIsolation.Exit(__state.Grouper, __state.GameState);
     }
 }

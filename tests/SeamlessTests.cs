@@ -70,6 +70,21 @@ namespace RoutePlannerTests
         }
 
         [Fact]
+        public void StagesGeneratingAtOnceEachDrawFromTheirOwnStream()
+        {
+            Route("Tropics:7;Mesa:5;Roots:9");
+            Host.Play("kiosk", "wait 1");
+            var offset = SeamlessDirector.Stages[1].Offset;
+            var mesa = SeamlessStage.Create(8, SeamlessCatalog.Templates[RouteBiome.Mesa], 5, offset, true);
+            var roots = SeamlessStage.Create(9, SeamlessCatalog.Templates[RouteBiome.Roots], 9, offset, true);
+            SeamlessDirector.Instance.StartCoroutine(mesa.Generate(false));
+            SeamlessDirector.Instance.StartCoroutine(roots.Generate(false));
+            Host.Do("wait 1");
+            Assert.True(mesa.Generated && roots.Generated);
+            Assert.Equal(Layout("Atlas_Stage1_Mesa_5"), Layout("Atlas_Stage8_Mesa_5"));
+        }
+
+        [Fact]
         public void RoutesSeamlessCannotBuildFallBackToLevelChanges()
         {
             Route("Tropics:7;Kiln:2");
@@ -103,6 +118,8 @@ namespace RoutePlannerTests
             Plugin.SeamlessLab.Value = true;
             Host.Play("scene TestIsland", "wait 2", "key F9");
             Assert.Contains("[Lab] Mesa seed 1001 in place", Host.Log);
+            // The original's views are gone before the first copy wakes, so none clash.
+            Assert.Contains("Views 4, clashes 0.", Host.Log);
             Near(new Vector3(-16f, 853f, 780f), Scout);
             Host.Do("key F10");
             Assert.Contains("[Lab] Mesa seed 1002 stacked offset (-5.30, 284.70, 258.50)", Host.Log);
