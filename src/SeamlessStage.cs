@@ -228,8 +228,8 @@ internal class SeamlessStage
         int made = 0;
         while (made < pending.Count)
         {
-            // Skips IDs already held by live views, so a reserved ID never collides, and the
-            // multiples of 1000 that skipping may land on.
+            // Skips IDs already held by live views, so a reserved ID never collides. Multiples of
+            // 1000 are never handed out either. For example, 900999 is followed by 901001.
             while (_nextReservedId <= ReservedIdEnd
                    && (PhotonNetwork.GetPhotonView(_nextReservedId) != null || _nextReservedId % 1000 == 0)) _nextReservedId++;
             if (_nextReservedId > ReservedIdEnd)
@@ -240,8 +240,6 @@ internal class SeamlessStage
                 break;
             }
             ids[made++] = _nextReservedId++;
-            // Multiples of 1000 are never handed out. For example, 900999 is followed by 901001.
-            if (_nextReservedId % 1000 == 0) _nextReservedId++;
         }
         return ids;
     }
@@ -416,12 +414,11 @@ internal static class RunAllRandomPatch
     /// </summary>
     internal class Scope { public PropGrouper Grouper; public UnityEngine.Random.State GameState; }
 
+    private static readonly Type StateMachine = AccessTools.Inner(typeof(PropGrouper), "<RunAll>d__13");
     // The state machine's field for the grouper that RunAll was called on.
-    private static readonly FieldInfo GrouperField
-        = AccessTools.Field(AccessTools.Inner(typeof(PropGrouper), "<RunAll>d__13"), "<>4__this");
+    private static readonly FieldInfo GrouperField = AccessTools.Field(StateMachine, "<>4__this");
 
-    private static MethodBase TargetMethod()
-        => AccessTools.Method(AccessTools.Inner(typeof(PropGrouper), "<RunAll>d__13"), "MoveNext");
+    private static MethodBase TargetMethod() => AccessTools.Method(StateMachine, "MoveNext");
 
     private static void Prefix(object __instance, out Scope __state)
     {
