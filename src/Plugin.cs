@@ -79,7 +79,7 @@ namespace PeakAtlas
 
             AllBiomesSeeds = Config.Bind(
                 "Route", "AllBiomesSeeds",
-                "Shore:R;Tropics:R;Roots:R;Alpine:R;Mesa:R;Caldera:R;Kiln:R;Gloom:R;Citadel:R;Peak:R",
+                RouteSpec.DefaultAllBiomes,
                 "Seeds for the All Biomes mode, same format as CustomRoute. The biome order is fixed.");
 
             MinimizeLoads = Config.Bind(

@@ -69,7 +69,7 @@ namespace PeakAtlas
                     continue;
                 }
 
-                int seed = -1;
+                int seed = StageSpec.Random;
                 if (parts.Length > 1)
                 {
                     string s = parts[1].Trim();
@@ -100,7 +100,7 @@ namespace PeakAtlas
                 // biome missing from it gets a random seed, and for duplicates the first entry
                 // wins.
                 StageSpec match = saved.FirstOrDefault(s => s.Biome == b);
-                list.Add(new StageSpec(b, match != null ? match.Seed : -1));
+                list.Add(new StageSpec(b, match != null ? match.Seed : StageSpec.Random));
             }
             return list;
         }

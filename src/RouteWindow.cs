@@ -170,9 +170,9 @@ namespace PeakAtlas
             UiKit.Button(customTools.transform, "FILL EVERY BIOME", 220f, 36f, () =>
             {
                 // Replaces the custom route with every biome in the all-biomes order, each on a
-                // random seed (-1).
+                // random seed.
                 _custom = new List<RouteBiome>(RouteSpec.AllBiomesOrder)
-                    .ConvertAll(b => new StageSpec(b, -1));
+                    .ConvertAll(b => new StageSpec(b, StageSpec.Random));
                 Save();
                 Rebuild();
             }, false, 18f);
@@ -396,7 +396,7 @@ namespace PeakAtlas
             UiKit.Button(stage.transform, ">", 34f, 34f, () => StepSeed(list, index, +1), true, 18f);
             // RND is passed spec.Seed < 0, so its look reflects whether the seed is already
             // random.
-            UiKit.Button(stage.transform, "RND", 56f, 34f, () => { list[index].Seed = -1; Save(); Rebuild(); }, spec.Seed < 0, 16f);
+            UiKit.Button(stage.transform, "RND", 56f, 34f, () => { list[index].Seed = StageSpec.Random; Save(); Rebuild(); }, spec.Seed < 0, 16f);
 
             var help = UiKit.Text(stage.transform, Describe(list, index), 15, UiKit.InkSoft, TextAlignmentOptions.MidlineLeft);
             help.textWrappingMode = TextWrappingModes.Normal;
@@ -520,7 +520,7 @@ namespace PeakAtlas
         {
             _custom = RouteSpec.Parse((string)Plugin.CustomRoute.DefaultValue);
             // Every-biome mode is reset to its fixed ten-biome list.
-            _all = RouteSpec.AllBiomesStages("Shore:R;Tropics:R;Roots:R;Alpine:R;Mesa:R;Caldera:R;Kiln:R;Gloom:R;Citadel:R;Peak:R");
+            _all = RouteSpec.AllBiomesStages(RouteSpec.DefaultAllBiomes);
             Save();
             Rebuild();
         }
@@ -535,7 +535,7 @@ namespace PeakAtlas
                 if (last == RouteBiome.Peak) return;   // nothing comes after it
                 biome = RouteSpec.NaturalNext(last);
             }
-            _custom.Add(new StageSpec(biome, -1));
+            _custom.Add(new StageSpec(biome, StageSpec.Random));
             Save();
             Rebuild();
             // Lay out the new row before scrolling, otherwise the content height is stale; a
@@ -553,7 +553,7 @@ namespace PeakAtlas
             spec.Biome = (RouteBiome)(((int)spec.Biome + dir + count) % count);
             // A seed that does not even have this biome is replaced by a random one.
             if (!SeamlessOn && spec.Seed >= 0 && !LevelCatalog.HasBiome(spec.Seed, spec.Biome))
-                spec.Seed = -1;
+                spec.Seed = StageSpec.Random;
             Save();
             Rebuild();
         }
@@ -566,7 +566,7 @@ namespace PeakAtlas
                 // Stepping from random starts at 0 going up or 99999 going down; stepping past
                 // either end returns to random, e.g. 99999 + 1 or 0 - 1 becomes -1.
                 spec.Seed = spec.Seed < 0 ? (dir > 0 ? 0 : 99999) : spec.Seed + dir;
-                if (spec.Seed > 99999 || spec.Seed < 0) spec.Seed = -1;
+                if (spec.Seed > 99999 || spec.Seed < 0) spec.Seed = StageSpec.Random;
                 Save();
                 Rebuild();
                 return;
@@ -584,7 +584,7 @@ namespace PeakAtlas
             var spec = list[index];
             // Blank text means random. A negative or unparsable entry leaves the seed unchanged,
             // and the Rebuild below puts the stored seed back in the field.
-            if (string.IsNullOrWhiteSpace(text)) { spec.Seed = -1; }
+            if (string.IsNullOrWhiteSpace(text)) { spec.Seed = StageSpec.Random; }
             else if (int.TryParse(text, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out int value) && value >= 0)
                 spec.Seed = SeamlessOn
                     ? Mathf.Min(value, 99999)
