@@ -86,8 +86,7 @@ namespace PeakAtlas
                 // per slot.
                 if (id.Length == 0 && sb?.biomeTypes != null)
                     id = new string(
-                        System.Linq.Enumerable.Select(
-                            sb.biomeTypes, b => char.ToUpperInvariant(b.ToString()[0]))
+                        sb.biomeTypes.Select(b => char.ToUpperInvariant(b.ToString()[0]))
                         .ToArray());
 
                 // Uppercased so Slot's comparisons with capital letters hold whichever source
@@ -103,8 +102,8 @@ namespace PeakAtlas
             _byBiome.Clear();
             // Range walks levels in ascending order, so every list is sorted. HasBiome and Step
             // rely on that for BinarySearch.
-            foreach (RouteBiome b in (RouteBiome[])Enum.GetValues(typeof(RouteBiome)))
-                _byBiome[b] = System.Linq.Enumerable.Range(0, n)
+            foreach (RouteBiome b in Enum.GetValues(typeof(RouteBiome)))
+                _byBiome[b] = Enumerable.Range(0, n)
                     .Where(l => ComputeHas(l, b)).ToList();
 
             // Set last, after the lists are built.
@@ -113,7 +112,7 @@ namespace PeakAtlas
             Plugin.Log.LogInfo(string.Format(
                 "Level catalog: {0} levels, biome data {1}. {2}",
                 n, _haveBiomeData ? "found" : "missing",
-                string.Join(" ", System.Linq.Enumerable.Select(_byBiome,
+                string.Join(" ", _byBiome.Select(
                     kv => kv.Key + "=" + kv.Value.Count))));
         }
 

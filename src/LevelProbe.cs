@@ -153,9 +153,9 @@ static class LevelProbe
     {
         try
         {
-            var sb = new System.Text.StringBuilder();
+            var sb = new StringBuilder();
             DumpUINode(sb, root, 0);
-            string file = System.IO.Path.Combine(Paths.BepInExRootPath, "PeakAtlas_ui_" + name + ".txt");
+            string file = Path.Combine(Paths.BepInExRootPath, "PeakAtlas_ui_" + name + ".txt");
             File.WriteAllText(file, sb.ToString());
             Plugin.Log.LogInfo("UI probe written: " + file);
         }

@@ -335,7 +335,7 @@ namespace PeakAtlas
             if (!Active && GameHandler.IsOnIsland)
             {
                 // Clients reload by the host's scene name, so everyone lands on the same level.
-                Send(Msg.ReloadVanilla, UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
+                Send(Msg.ReloadVanilla, SceneManager.GetActiveScene().name);
                 return;
             }
             if (!Active) return;
@@ -461,15 +461,13 @@ namespace PeakAtlas
         {
             // The casts below throw on a malformed payload. Only the OnEvent path catches that.
             var msg = (Msg)(byte)p[0];
-            bool seam;
             switch (msg)
             {
                 case Msg.Plan:
                     SetPlan((string)p[1], (int)p[2]);
                     // Older payloads without the fifth element, or with a non-bool there, mean not
                     // seamless.
-                    seam = p.Length > 4 && p[4] is bool b && b;
-                    Seamless = seam;
+                    Seamless = p.Length > 4 && p[4] is bool b && b;
                     if ((bool)p[3]) BeginArrival(Arrival.Fresh, true);
                     PreloadUpcoming();
                     break;

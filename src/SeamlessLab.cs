@@ -116,7 +116,7 @@ internal class SeamlessLab : MonoBehaviour
         var seed = ++_seed;
         var offset = Vector3.zero;
         if (stacked && _current)
-            offset = _current.GetComponentInChildren<Campfire>(true).transform.position - _entryNatural + new Vector3(0, 0f, 0);
+            offset = _current.GetComponentInChildren<Campfire>(true).transform.position - _entryNatural;
         // DestroyImmediate so the old copy's views are gone before the clash count below.
         if (_current != null) UnityEngine.Object.DestroyImmediate(_current);
         var sw2 = Stopwatch.StartNew();

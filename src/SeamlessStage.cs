@@ -283,7 +283,7 @@ internal class SeamlessStage
             Staged = false;
             // Without this, physics would keep the colliders at the staged position until the next
             // simulation step.
-            UnityEngine.Physics.SyncTransforms();
+            Physics.SyncTransforms();
         }
 
         // Slot selects the walls, fog and entry point from the catalog tables for this stage's
