@@ -106,8 +106,8 @@ static class LevelProbe
             sb.AppendLine($"  LevelGeneration {PathOf(gen.transform)} seed={gen.seed} enabled={gen.enabled} active={gen.gameObject.activeInHierarchy}");
         foreach (var pg in UnityEngine.Object.FindObjectsByType<PropGrouper>(FindObjectsInactive.Include, FindObjectsSortMode.None))
             sb.AppendLine($"  PropGrouper {PathOf(pg.transform)} timing={pg.timing}");
-        var steps2 = UnityEngine.Object.FindObjectsByType<LevelGenStep>(FindObjectsInactive.Include, FindObjectsSortMode.None);
-        sb.AppendLine($"  LevelGenSteps total={steps2.Length}: " + string.Join(" ", steps2.GroupBy(x => x.GetType().Name).Select(g => g.Key + "x" + g.Count())));
+        var allSteps = UnityEngine.Object.FindObjectsByType<LevelGenStep>(FindObjectsInactive.Include, FindObjectsSortMode.None);
+        sb.AppendLine($"  LevelGenSteps total={allSteps.Length}: " + string.Join(" ", allSteps.GroupBy(x => x.GetType().Name).Select(g => g.Key + "x" + g.Count())));
 
         sb.AppendLine("BiomeSelectors:");
         foreach (var bs in UnityEngine.Object.FindObjectsByType<BiomeSelector>(FindObjectsInactive.Include, FindObjectsSortMode.None))

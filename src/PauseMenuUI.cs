@@ -19,15 +19,15 @@ internal static class PauseMenuUI
 		public UiKit.PButton Airport;
 		public UiKit.PButton Skip;
 		public TextMeshProUGUI Status;
-		public UiKit.PButton pending;
-		public float armedAt;
+		public UiKit.PButton Pending;
+		public float ArmedAt;
 
 		private void Update()
 		{
 			// Time.unscaledTime keeps counting even if the game's time scale changes. After four
 			// seconds the armed button reverts, because Refresh restores every label and clears
-			// pending.
-			if (pending != null && Time.unscaledTime - armedAt > 4f)
+			// Pending.
+			if (Pending != null && Time.unscaledTime - ArmedAt > 4f)
 				Refresh(Page);
 		}
 	}
@@ -164,14 +164,14 @@ internal static class PauseMenuUI
 		}
 		entry.Status.text = RouteController.StatusLine();
 		// Any refresh cancels a pending confirmation.
-		entry.pending = null;
+		entry.Pending = null;
 	}
 
 	private static void Confirm(Entry entry, UiKit.PButton button, Action action)
 	{
-		if (entry.pending == button && Time.unscaledTime - entry.armedAt < 4f)
+		if (entry.Pending == button && Time.unscaledTime - entry.ArmedAt < 4f)
 		{
-			entry.pending = null;
+			entry.Pending = null;
 			// the game ignores Escape while the confirmation is open: close the
 			// menu too, or it hangs in front of the restart forever.
 			try { ResumeMethod?.Invoke(entry.Page, null); } catch {}
@@ -179,9 +179,9 @@ internal static class PauseMenuUI
 			return;
 		}
 		// Arming a different button first resets the previously armed one's label.
-		if (entry.pending != null) Refresh(entry.Page);
-		entry.pending = button;
-		entry.armedAt = Time.unscaledTime;
+		if (entry.Pending != null) Refresh(entry.Page);
+		entry.Pending = button;
+		entry.ArmedAt = Time.unscaledTime;
 		button.SetLabel("CLICK AGAIN TO CONFIRM");
 	}
 }

@@ -149,9 +149,9 @@ namespace PeakAtlas
             UiKit.Size(left, 1045f, -1f);
             UiKit.Column(left).childForceExpandHeight = false;
 
-            var mid = UiKit.Rect("RightPanel", panels);
-            UiKit.Size(mid, 615f, -1f);
-            UiKit.Column(mid).childForceExpandHeight = false;
+            var right = UiKit.Rect("RightPanel", panels);
+            UiKit.Size(right, 615f, -1f);
+            UiKit.Column(right).childForceExpandHeight = false;
 
             // ROUTE: the biome modes and a hint about them.
             var modesSection = Section(left, "ROUTE", 215f);
@@ -192,7 +192,7 @@ namespace PeakAtlas
             UiKit.Size(_scroll, -1f, 420f).flexibleHeight = 1f;
 
             // RUN OPTIONS.
-            var optionsSection = Section(mid, "OPTIONS", 413f);
+            var optionsSection = Section(right, "OPTIONS", 413f);
             _optSeamless = OptionRow(optionsSection, "SEAMLESS BIOMES (BETA)", () => Toggle(Plugin.Seamless));
             _optMinimize = OptionRow(optionsSection, "FEWEST LOADS (RANDOM SEEDS)", () => Toggle(Plugin.MinimizeLoads));
             _optPreload = OptionRow(optionsSection, "PRELOAD NEXT LEVEL", () => Toggle(Plugin.PreloadUpcomingLevels));
@@ -203,7 +203,7 @@ namespace PeakAtlas
             UiKit.Size(UiKit.Text(customRow.transform, "ASCENT & HAZARDS", 20, UiKit.Ink, TextAlignmentOptions.MidlineLeft), -1f, 30f, 1f);
             UiKit.Button(customRow.transform, "CUSTOM OPTIONS", 170f, 30f, OpenModifiers, true, 16f);
 
-            var summarySection = Section(mid, "SUMMARY", 412f);
+            var summarySection = Section(right, "SUMMARY", 412f);
             _summary = UiKit.Text(summarySection, "", 21, UiKit.Ink, TextAlignmentOptions.TopLeft, "Summary");
             UiKit.Size(_summary, -1f, 200f).flexibleHeight = 1f;
             var bottomRow = UiKit.Row(summarySection, 70f, 0f, "DoneRow");

@@ -263,21 +263,21 @@ namespace PeakAtlas
         // Build the stage after `current`, placed so that its entry meets the current stage's exit.
         private void BuildNext(int current)
         {
-            int segment = current + 1;
+            int nextIndex = current + 1;
             List<ResolvedStage> route = RouteController.Stages;
             // Returns when the route has no further stage or the stage is already built, so
             // repeated calls for the same index build it only once.
-            if (segment >= route.Count || segment < Stages.Count) return;
+            if (nextIndex >= route.Count || nextIndex < Stages.Count) return;
 
             SeamlessStage cur = Stages[current];
-            if (!SeamlessCatalog.Templates.TryGetValue(route[segment].Biome, out BiomeTemplate tpl))
-            { Plugin.Log.LogError($"[Seamless] No template for {route[segment].Biome}."); return; }
+            if (!SeamlessCatalog.Templates.TryGetValue(route[nextIndex].Biome, out BiomeTemplate tpl))
+            { Plugin.Log.LogError($"[Seamless] No template for {route[nextIndex].Biome}."); return; }
 
             Vector3 entry = SeamlessCatalog.SlotEntry[tpl.Slot];
             // Shift that lands the template's entry on the current exit. For example, exit (10,
             // 200, 900) and entry (0, 150, 400) give a delta of (10, 50, 500).
             Vector3 delta = cur.Exit - entry;
-            SeamlessStage next = SeamlessStage.Create(segment, tpl, route[segment].Level, delta, true);
+            SeamlessStage next = SeamlessStage.Create(nextIndex, tpl, route[nextIndex].Level, delta, true);
             Stages.Add(next);
             StartCoroutine(GenerateAndShare(next));
         }

@@ -119,12 +119,12 @@ internal class SeamlessLab : MonoBehaviour
             offset = _current.GetComponentInChildren<Campfire>(true).transform.position - _entryNatural;
         // DestroyImmediate so the old copy's views are gone before the clash count below.
         if (_current != null) UnityEngine.Object.DestroyImmediate(_current);
-        var sw2 = Stopwatch.StartNew();
+        var phase = Stopwatch.StartNew();
         // Cloned under the inactive holder so variants can be chosen before any of it runs.
         var instance = UnityEngine.Object.Instantiate(_template, _holder.transform);
         instance.name = "Mesa_Seed" + seed;
         instance.transform.position = _template.transform.position + offset;
-        var t1 = sw2.ElapsedMilliseconds;
+        var cloneMs = phase.ElapsedMilliseconds;
         var rng = new System.Random(seed);
         foreach (var group in instance.GetComponentsInChildren<BiomeVariant>(true).GroupBy(v => v.transform.parent))
         {
@@ -136,23 +136,23 @@ internal class SeamlessLab : MonoBehaviour
         }
         // Only top-level children are forced on; the variant choices below them stay as set.
         foreach (Transform child in instance.transform) child.gameObject.SetActive(true);
-        sw2.Restart();
+        phase.Restart();
         // Leaving the inactive holder is what wakes the copy, which is why this is timed as
         // "wake".
         instance.transform.SetParent(null);
-        var t2 = sw2.ElapsedMilliseconds;
-        sw2.Restart();
+        var wakeMs = phase.ElapsedMilliseconds;
+        phase.Restart();
         // Seeds Unity's global RNG too, so generation that draws from it repeats for a given seed.
         UnityEngine.Random.InitState(seed);
         (instance.GetComponent<PropGrouper>() ?? instance.AddComponent<PropGrouper>()).RunAll(false, true);
-        var t3 = sw2.ElapsedMilliseconds;
+        var generateMs = phase.ElapsedMilliseconds;
         _current = instance;
         _currentOffset = offset;
         var views = instance.GetComponentsInChildren<Photon.Pun.PhotonView>(true);
         // A clash is a positive view ID that PhotonNetwork resolves to a different view object.
         var dupes = views.Count(v => v.ViewID > 0 && Photon.Pun.PhotonNetwork.GetPhotonView(v.ViewID) != v);
-        Plugin.Log.LogInfo($"[Lab] Mesa seed {seed} {(stacked ? "stacked" : "in place")} offset {offset}: clone {t1} ms, wake {t2} ms, " +
-            $"generate {t3} ms, total {sw.ElapsedMilliseconds} ms. Views {views.Length}, clashes {dupes}. " +
+        Plugin.Log.LogInfo($"[Lab] Mesa seed {seed} {(stacked ? "stacked" : "in place")} offset {offset}: clone {cloneMs} ms, wake {wakeMs} ms, " +
+            $"generate {generateMs} ms, total {sw.ElapsedMilliseconds} ms. Views {views.Length}, clashes {dupes}. " +
             $"Variants: {string.Join(",", instance.GetComponentsInChildren<BiomeVariant>(false).Select(v => v.name))}");
         // Stand by this copy's campfire.
         var fire = instance.GetComponentInChildren<Campfire>(true);
