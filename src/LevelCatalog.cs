@@ -80,19 +80,19 @@ namespace PeakAtlas
                 if (mb.BiomeIDs != null && mb.BiomeIDs.Count > 0)
                     id = mb.GetBiomeID(i) ?? "";
 
-                var sb = (mb.selectedBiomes != null && i < mb.selectedBiomes.Count)
+                var selected = (mb.selectedBiomes != null && i < mb.selectedBiomes.Count)
                     ? mb.selectedBiomes[i] : null;
                 // Fallback id: the first letter of each biome type's name, uppercased, one letter
                 // per slot.
-                if (id.Length == 0 && sb?.biomeTypes != null)
+                if (id.Length == 0 && selected?.biomeTypes != null)
                     id = new string(
-                        sb.biomeTypes.Select(b => char.ToUpperInvariant(b.ToString()[0]))
+                        selected.biomeTypes.Select(b => char.ToUpperInvariant(b.ToString()[0]))
                         .ToArray());
 
                 // Uppercased so Slot's comparisons with capital letters hold whichever source
                 // produced the id.
                 _ids[i] = id.ToUpperInvariant();
-                _variants[i] = (sb != null ? sb.variantNames?.ToArray() : null)
+                _variants[i] = (selected != null ? selected.variantNames?.ToArray() : null)
                                ?? Array.Empty<string>();
             }
 
