@@ -16,7 +16,7 @@ namespace PeakAtlas
     /// Runs a multi-stage "route" through The Peak's mountain segments.
     ///
     /// A normal run is the 5 biomes in fixed order on one island. A route picks its own
-    /// biomes and order (e.g. Alpine -> Canyon -> Cliffside). Stages are chained by walking
+    /// biomes and order (e.g. Alpine -> Mesa -> Gloom). Stages are chained by walking
     /// through each island's campfire: on the same level that is a natural continue or a warp
     /// ahead; on another level the scene is changed and the scout is restored.
     ///

@@ -213,7 +213,6 @@ internal class SeamlessStage
         => Root != null ? Root.GetComponentsInChildren<PhotonView>(true).Where(v => v.ViewID == 0).ToList()
                         : new List<PhotonView>();
 
-    /// <summary>Allocate IDs for this stage's objects (host only) without colliding with live ones.</summary>
     private static int _nextReservedId = ReservedIdStart;
     /// <summary>
     /// The counter is shared by all stages. Without a reset, each new route would start where the
@@ -221,6 +220,7 @@ internal class SeamlessStage
     /// </summary>
     public static void ResetIdCounter() => _nextReservedId = ReservedIdStart;
 
+    /// <summary>Allocate IDs for this stage's objects (host only) without colliding with live ones.</summary>
     public int[] AllocateIds()
     {
         List<PhotonView> pending = Views();
