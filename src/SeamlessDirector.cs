@@ -258,7 +258,7 @@ namespace PeakAtlas
             if (index < arr.Length) arr[index] = origin;
         }
 
-        // ---- Advancing ----
+        // ---- Building ahead ----
 
         // Build the stage after `current`, placed so that its entry meets the current stage's exit.
         private void BuildNext(int current)
